@@ -21,6 +21,7 @@ namespace FenriTix.Background
         private Dictionary<Guid, MetadataInfo42> _openWindowMapping = new Dictionary<Guid, MetadataInfo42>();
         private Dictionary<Guid, VideoOS.Platform.Client.ImageViewerAddOn> _activeImageViewerMapping = new Dictionary<Guid, VideoOS.Platform.Client.ImageViewerAddOn>();
         private Timer _timer;
+        private readonly object _timerCallbackLock = new object();
         private bool _showPlaybackOverlay;
         private WSManager42.ViGatewayWrapper _viGatewayWrapper;
         public bool ShowPlaybackOverlay { get => _showPlaybackOverlay; set => _showPlaybackOverlay = value; }
@@ -32,10 +33,10 @@ namespace FenriTix.Background
             // it, since the timer locks the same object.
             _openWindowMapping = map;
             ShowPlaybackOverlay = true;
-            // System.Timers.Timer raises Elapsed on a thread-pool thread, so a slow gateway call
-            // can make callbacks overlap.
+            // System.Timers.Timer raises Elapsed on a thread-pool thread, so a tick that comes
+            // while a slow gateway call still runs is skipped; callbacks never overlap.
             _timer = new Timer(2000);
-            _timer.Elapsed += new ElapsedEventHandler(TimerCallback);
+            _timer.Elapsed += new ElapsedEventHandler(SkipTickWhileRunning);
         }
 
         public Dictionary<Guid, ImageViewerAddOn> ImageViewerMapping { get { return _activeImageViewerMapping; } }
@@ -51,6 +52,24 @@ namespace FenriTix.Background
             EnvironmentManager.Instance.Log(false, "savVi-MIP MetadataPlayback42Manager", "Stopping...");
 
             _timer.Stop();
+        }
+
+        /// <summary>
+        /// Runs TimerCallback unless the previous tick's callback is still at work, so two ticks
+        /// never clear and fill the same metadata lists and time ranges at once.
+        /// </summary>
+        private void SkipTickWhileRunning(Object sender, ElapsedEventArgs e)
+        {
+            if (!System.Threading.Monitor.TryEnter(_timerCallbackLock))
+                return;
+            try
+            {
+                TimerCallback(sender, e);
+            }
+            finally
+            {
+                System.Threading.Monitor.Exit(_timerCallbackLock);
+            }
         }
 
         /// <summary>
@@ -105,10 +124,10 @@ namespace FenriTix.Background
                     parameters.StartTime = startTime.ToLocalTime();
                     parameters.EndTime = endTime.ToLocalTime();
 
-                    // The range shrinks to the playback instant and is never widened in this
-                    // manager, so each tick after 5 s, or any seek, triggers a new query.
-                    metadataInfo.RecordedMetadataStartTime = imageViewer.PlaybackImageDateTime.ToLocalTime();
-                    metadataInfo.RecordedMetadataEndTime = imageViewer.PlaybackImageDateTime.ToLocalTime();
+                    // The range is the queried window, so only a tick after 5 s, or playback
+                    // leaving the window, triggers a new query.
+                    metadataInfo.RecordedMetadataStartTime = startTime.ToLocalTime();
+                    metadataInfo.RecordedMetadataEndTime = endTime.ToLocalTime();
                     // Old items are cleared before the call; if it fails, the list stays empty
                     // until the next success.
                     metadataInfo.RecordedMetadataList.Clear();

@@ -20,6 +20,7 @@ namespace FenriTix.Background
         private Dictionary<Guid, MetadataInfo> _openWindowMapping = new Dictionary<Guid, MetadataInfo>();
         private Dictionary<Guid, VideoOS.Platform.Client.ImageViewerAddOn> _activeImageViewerMapping = new Dictionary<Guid, VideoOS.Platform.Client.ImageViewerAddOn>();
         private Timer _timer;
+        private readonly object _timerCallbackLock = new object();
         private bool _showPlaybackOverlay;
         private WSManagerMIP.ViGatewayWrapper _viGatewayWrapper;
         public bool ShowPlaybackOverlay { get => _showPlaybackOverlay; set => _showPlaybackOverlay = value; }
@@ -31,7 +32,7 @@ namespace FenriTix.Background
             _openWindowMapping = map;
             ShowPlaybackOverlay = true;
             _timer = new Timer(2000);
-            _timer.Elapsed += new ElapsedEventHandler(TimerCallback);
+            _timer.Elapsed += new ElapsedEventHandler(SkipTickWhileRunning);
         }
 
         public Dictionary<Guid, ImageViewerAddOn> ImageViewerMapping { get { return _activeImageViewerMapping; } }
@@ -47,6 +48,24 @@ namespace FenriTix.Background
             EnvironmentManager.Instance.Log(false, "savVi-MIP MetadataPlaybackManager", "Stopping...");
 
             _timer.Stop();
+        }
+
+        /// <summary>
+        /// Runs TimerCallback unless the previous tick's callback is still at work, so two ticks
+        /// never clear and fill the same metadata lists and time ranges at once.
+        /// </summary>
+        private void SkipTickWhileRunning(Object sender, ElapsedEventArgs e)
+        {
+            if (!System.Threading.Monitor.TryEnter(_timerCallbackLock))
+                return;
+            try
+            {
+                TimerCallback(sender, e);
+            }
+            finally
+            {
+                System.Threading.Monitor.Exit(_timerCallbackLock);
+            }
         }
 
         /// <summary>

@@ -63,6 +63,8 @@ namespace FenriTix.Background.Tests
             Assert.Equal(0.25, second.BoundingBox.Top);
             Assert.Equal(Playback.AddSeconds(2).AddMilliseconds(980).ToLocalTime(), second.Timestamp.Value);
             Assert.Equal(0.25, Assert.Single(second.History).Y);
+            Assert.Equal(Playback.AddSeconds(-10).ToLocalTime(), info.RecordedMetadataStartTime);
+            Assert.Equal(Playback.AddSeconds(30).ToLocalTime(), info.RecordedMetadataEndTime);
         }
 
         [Fact]
