@@ -13,14 +13,14 @@ namespace FenriTix.Background
     {
         private const string _myApplication = "savVi";
         private const string _myComponent = "savVi Log";
-        private const string _id1 = "EnableAnalytics";
-        private const string _id2 = "DisableAnalytics";
+        private const string _enableAnalyticsId = "EnableAnalytics";
+        private const string _disableAnalyticsId = "DisableAnalytics";
 
         internal static void RegisterMyMessages()
         {
             // The message ids and the {h1}, {s1}, {u1} placeholders here must match the keys used
             // in AuditLogSiteAnalytics, or the logged text is not filled in.
-            LogMessageDictionary myErrorDictionary = new LogMessageDictionary(
+            LogMessageDictionary myMessageDictionary = new LogMessageDictionary(
              "en-US", //string culture,
              "5.2", //string messageVersion,
              _myApplication,//string application,
@@ -28,7 +28,7 @@ namespace FenriTix.Background
              BuildDictionary("en-US"), //Dictionary<string, LogMessage> dictionary
              "AccessControl" //string domainId
             );
-            LogClient.Instance.RegisterDictionary(myErrorDictionary);
+            LogClient.Instance.RegisterDictionary(myMessageDictionary);
         }
 
         private static Dictionary<string, LogMessage> BuildDictionary(string culture)
@@ -37,9 +37,9 @@ namespace FenriTix.Background
             // Sets the shared resource culture as a side effect before the messages are built.
             Strings.Culture = new System.Globalization.CultureInfo(culture);
 
-            dict.Add(_id1, new LogMessage
+            dict.Add(_enableAnalyticsId, new LogMessage
             {
-                Id = _id1,
+                Id = _enableAnalyticsId,
                 Category = "UserActions",
                 Message = "Enable site analytics, site:{s1}, user:{u1}",
                 Group = "Audit",
@@ -50,9 +50,9 @@ namespace FenriTix.Background
             });
 
             // Only the disable message shows the hour count; the enable message ignores h1.
-            dict.Add(_id2, new LogMessage
+            dict.Add(_disableAnalyticsId, new LogMessage
             {
-                Id = _id2,
+                Id = _disableAnalyticsId,
                 Category = "UserActions",
                 Message = "Disable site analytics ({h1} hour/s), site:{s1}, user:{u1}",
                 Group = "Audit",
@@ -77,13 +77,13 @@ namespace FenriTix.Background
             textDictionary["s1"] = siteName;
             textDictionary["u1"] = userSID;
 
-            string pId = enabled ? _id1 : _id2;
+            string messageId = enabled ? _enableAnalyticsId : _disableAnalyticsId;
 
             Item item = new Item(EnvironmentManager.Instance.MasterSite, siteName);
             LogClient.Instance.AuditEntry(
                 _myApplication,
                 _myComponent,
-                pId,
+                messageId,
                 item,
                 textDictionary,
                 granted ? "Granted" : "Denied");
