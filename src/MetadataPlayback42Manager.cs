@@ -243,16 +243,16 @@ namespace FenriTix.Background
                 bool sensorIdSpecified = parameters.SensorId.HasValue;
                 // Both flags follow StartTime, so the end time is sent only when a start time is
                 // present.
-                bool classSpecified = parameters.StartTime.HasValue;
-                bool timeSpecified = parameters.StartTime.HasValue;
-                WSManager42.ViGateway.EventPage[] startPage;
+                bool startTimeSpecified = parameters.StartTime.HasValue;
+                bool endTimeSpecified = parameters.StartTime.HasValue;
+                WSManager42.ViGateway.EventPage[] eventPages;
                 // Order is ascending, and the fixed 1 with its flag set true narrows the query;
                 // results arrive through the out parameter.
                 ViGatewayWrapper.WSViGateway.EventGetFilteredPages(WSManager42.ViGateway.EventPageOrder.Ascending, parameters.Sort,
-                                                  parameters.SiteId, siteIdSpecified, parameters.SensorId, sensorIdSpecified, new Nullable<uint>(1), true, null, true,
-                                                  parameters.StartTime, classSpecified, parameters.EndTime, timeSpecified, 0,
-                                                  true, null, false, null, parameters.StartPage, parameters.EndPage, parameters.NumberEventsPerPage, out startPage);
-                return startPage;
+                                                  parameters.SiteId, siteIdSpecified, parameters.SensorId, sensorIdSpecified, 1, true, null, true,
+                                                  parameters.StartTime, startTimeSpecified, parameters.EndTime, endTimeSpecified, 0,
+                                                  true, null, false, null, parameters.StartPage, parameters.EndPage, parameters.NumberEventsPerPage, out eventPages);
+                return eventPages;
 
             }
             catch (Exception exception)

@@ -178,17 +178,17 @@ namespace FenriTix.Background
             {
                 bool siteIdSpecified = parameters.SiteId.HasValue;
                 bool sensorIdSpecified = parameters.SensorId.HasValue;
-                bool classSpecified = parameters.StartTime.HasValue;
+                bool startTimeSpecified = parameters.StartTime.HasValue;
                 // The time flags both follow StartTime, so EndTime is sent only when a start is
                 // given.
-                bool timeSpecified = parameters.StartTime.HasValue;
-                WSManagerMIP.ViGateway.EventPage[] startPage;
+                bool endTimeSpecified = parameters.StartTime.HasValue;
+                WSManagerMIP.ViGateway.EventPage[] eventPages;
                 // Unlike the 42 service, this call also passes the rule ids filter.
                 ViGatewayWrapper.WSViGateway.EventGetFilteredPages(WSManagerMIP.ViGateway.EventPageOrder.Ascending, parameters.Sort,
-                                                  parameters.SiteId, siteIdSpecified, parameters.SensorId, sensorIdSpecified, new Nullable<uint>(1), true, null, true,
-                                                  parameters.StartTime, classSpecified, parameters.EndTime, timeSpecified, 0,
-                                                  true, null, false, null, parameters.RulesGuids, parameters.StartPage, parameters.EndPage, parameters.NumberEventsPerPage, out startPage);
-                return startPage;
+                                                  parameters.SiteId, siteIdSpecified, parameters.SensorId, sensorIdSpecified, 1, true, null, true,
+                                                  parameters.StartTime, startTimeSpecified, parameters.EndTime, endTimeSpecified, 0,
+                                                  true, null, false, null, parameters.RulesGuids, parameters.StartPage, parameters.EndPage, parameters.NumberEventsPerPage, out eventPages);
+                return eventPages;
 
             }
             catch (Exception exception)
