@@ -134,11 +134,11 @@ namespace FenriTix.Background
                     WSManager42.ViGateway.EventPage[] analyticEvents = GetAnalyticEvents(parameters);
                     if (analyticEvents == null) continue;
 
-                    foreach (WSManager42.ViGateway.EventPage analyticEvent in analyticEvents)
+                    foreach (WSManager42.ViGateway.EventPage eventPage in analyticEvents)
                     {
-                        foreach (WSManager42.ViGateway.Event e2 in analyticEvent.Events)
+                        foreach (WSManager42.ViGateway.Event analyticEvent in eventPage.Events)
                         {
-                            WSManager42.ViGateway.EventMetadata[] data = GetEventMetadata(e2.Id);
+                            WSManager42.ViGateway.EventMetadata[] data = GetEventMetadata(analyticEvent.Id);
                             if (data == null)
                             {
                                 continue;
@@ -189,36 +189,36 @@ namespace FenriTix.Background
                                                 continue;
                                             }
 
-                                            foreach (var vIObject_Instance in viobj.VIObject_Instance)
+                                            foreach (var objectInstance in viobj.VIObject_Instance)
                                             {
-                                                QueryResultObject42InstanceWithId metadItem = new QueryResultObject42InstanceWithId();
-                                                metadItem.BoundingBox = new WSManager42.ViGateway.Box();
-                                                metadItem.BoundingBox.Top = vIObject_Instance.Bounding_Box.Top;
-                                                metadItem.BoundingBox.Bottom = vIObject_Instance.Bounding_Box.Bottom;
-                                                metadItem.BoundingBox.Left = vIObject_Instance.Bounding_Box.Left;
-                                                metadItem.BoundingBox.Right = vIObject_Instance.Bounding_Box.Right;
+                                                QueryResultObject42InstanceWithId metadataItem = new QueryResultObject42InstanceWithId();
+                                                metadataItem.BoundingBox = new WSManager42.ViGateway.Box();
+                                                metadataItem.BoundingBox.Top = objectInstance.Bounding_Box.Top;
+                                                metadataItem.BoundingBox.Bottom = objectInstance.Bounding_Box.Bottom;
+                                                metadataItem.BoundingBox.Left = objectInstance.Bounding_Box.Left;
+                                                metadataItem.BoundingBox.Right = objectInstance.Bounding_Box.Right;
                                                 // All instances in a chunk share the chunk's
                                                 // timestamp.
                                                 DateTime dt = Utils.GetLocalTimeFromTs(viobj);
-                                                metadItem.Timestamp = new WSManager42.ViGateway.Time();
-                                                metadItem.Timestamp.Value = dt;
+                                                metadataItem.Timestamp = new WSManager42.ViGateway.Time();
+                                                metadataItem.Timestamp.Value = dt;
                                                 // Milliseconds are kept separately as well as inside
                                                 // Value.
-                                                metadItem.Timestamp.MilliSeconds = (uint)dt.Millisecond;
+                                                metadataItem.Timestamp.MilliSeconds = (uint)dt.Millisecond;
                                                 // ObjectId, colour and history come from the
                                                 // instance, so the overlay can link boxes of the
                                                 // same object across frames.
-                                                metadItem.ObjectId = vIObject_Instance.ID;
-                                                metadItem.Color = vIObject_Instance.ColorARGB;
-                                                metadItem.History = vIObject_Instance.HistoryPath;
-                                                metadataInfo.RecordedMetadataList.Add(metadItem);
+                                                metadataItem.ObjectId = objectInstance.ID;
+                                                metadataItem.Color = objectInstance.ColorARGB;
+                                                metadataItem.History = objectInstance.HistoryPath;
+                                                metadataInfo.RecordedMetadataList.Add(metadataItem);
                                             }
                                         }
                                     }
-                                    catch (Exception xcp)
+                                    catch (Exception exception)
                                     {
-                                        EnvironmentManager.Instance.Log(true, "videoGatewayManager__MetaDataLatest", string.Format("Exception while Deserialize MetaData"));
-                                        EnvironmentManager.Instance.Log(true, "videoGatewayManager__MetaDataLatest", xcp.Message);
+                                        EnvironmentManager.Instance.Log(true, "videoGatewayManager__MetaDataLatest", "Exception while Deserialize MetaData");
+                                        EnvironmentManager.Instance.Log(true, "videoGatewayManager__MetaDataLatest", exception.Message);
                                     }
                                 }
                             }

@@ -123,11 +123,11 @@ namespace FenriTix.Background
                     WSManagerMIP.ViGateway.EventPage[] analyticEvents = GetAnalyticEvents(parameters);
                     if (analyticEvents == null) continue;
 
-                    foreach (WSManagerMIP.ViGateway.EventPage analyticEvent in analyticEvents)
+                    foreach (WSManagerMIP.ViGateway.EventPage eventPage in analyticEvents)
                     {
-                        foreach (WSManagerMIP.ViGateway.Event e2 in analyticEvent.Events)
+                        foreach (WSManagerMIP.ViGateway.Event analyticEvent in eventPage.Events)
                         {
-                            WSManagerMIP.ViGateway.QueryResultEvent[] data = GetEventMetadata(e2.Id);
+                            WSManagerMIP.ViGateway.QueryResultEvent[] data = GetEventMetadata(analyticEvent.Id);
                             if (data == null)
                             {
                                 continue;
@@ -145,11 +145,11 @@ namespace FenriTix.Background
 
                                     // Every instance takes the parent object's id so boxes of one
                                     // object can be grouped.
-                                    foreach (WSManagerMIP.ViGateway.QueryResultObjectInstance oi in resultObject.ObjectInstances.ToList())
+                                    foreach (WSManagerMIP.ViGateway.QueryResultObjectInstance objectInstance in resultObject.ObjectInstances.ToList())
                                     {
                                         QueryResultObjectInstanceWithId instance = new QueryResultObjectInstanceWithId();
-                                        instance.BoundingBox = oi.BoundingBox;
-                                        instance.Timestamp = oi.Timestamp;
+                                        instance.BoundingBox = objectInstance.BoundingBox;
+                                        instance.Timestamp = objectInstance.Timestamp;
                                         instance.ObjectId = resultObject.ObjectId;
                                         metadataInfo.RecordedMetadataList.Add(instance);
                                     }
