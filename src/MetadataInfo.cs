@@ -6,7 +6,7 @@ using System.Linq;
 namespace FenriTix.Background
 {
     /// <summary>
-    /// Class  to save recorded and latest Mata Data
+    /// Class to save recorded and latest metadata
     /// </summary>
     public class MetadataInfo
     {
@@ -16,7 +16,7 @@ namespace FenriTix.Background
         uint sensorId;
 
        /// <summary>
-       /// RecordedMetadataList is the list of recoreded data
+       /// RecordedMetadataList is the list of recorded data
        /// </summary>
         List<QueryResultObjectInstanceWithId> recordedMetadataList;
 
